@@ -35,7 +35,7 @@ namespace OpenCvSharpExtext
             List<BoundingBox> boundingBoxes = new List<BoundingBox>();
             bytesOut = new byte[h * w];
 
-            using (Mat mmat = new Mat(h, w, matType, bytesIn))
+            using (Mat mmat = Mat.FromPixelData(h, w, matType, bytesIn))
             {
                 // Prepare Mat to send.
                 Cv2.ImEncode(".jpg", mmat, out byte[] byteOut);  // Encode `bytesIn` to base64 string.
@@ -87,12 +87,12 @@ namespace OpenCvSharpExtext
                     using (Mat gray = new Mat())
                     {
                         Cv2.CvtColor(mmat, gray, ColorConversionCodes.RGB2GRAY);
-                        gray.GetArray(0, 0, bytesOut);
+                        gray.GetArray(out bytesOut);
                     }
                 }
                 else
                 {
-                    mmat.GetArray(0, 0, bytesOut);
+                    mmat.GetArray(out bytesOut);
                 }
             }
             return boundingBoxes;
@@ -113,7 +113,7 @@ namespace OpenCvSharpExtext
             List<BoundingBox> boundingBoxes = new List<BoundingBox>();
             bytesOut = new byte[h * w];
 
-            using (Mat mmat = new Mat(h, w, matType, bytesIn))
+            using (Mat mmat = Mat.FromPixelData(h, w, matType, bytesIn))
             {
                 // Prepare json for sending request.
                 var dataDict = new Dictionary<string, string>();
@@ -176,12 +176,12 @@ namespace OpenCvSharpExtext
                     using (Mat gray = new Mat())
                     {
                         Cv2.CvtColor(mmat, gray, ColorConversionCodes.RGB2GRAY);
-                        gray.GetArray(0, 0, bytesOut);
+                        gray.GetArray(out bytesOut);
                     }
                 }
                 else
                 {
-                    mmat.GetArray(0, 0, bytesOut);
+                    mmat.GetArray(out bytesOut);
                 }
                 return boundingBoxes;
             }
@@ -202,7 +202,7 @@ namespace OpenCvSharpExtext
             List<BoundingBox> boundingBoxes = new List<BoundingBox>();
             bytesOut = new byte[h * w];
 
-            using (Mat mmat = new Mat(h, w, matType, bytesIn))
+            using (Mat mmat = Mat.FromPixelData(h, w, matType, bytesIn))
             {
                 // Prepare json for sending request.
                 var dataDict = new Dictionary<string, string>();
@@ -270,12 +270,12 @@ namespace OpenCvSharpExtext
                     using (Mat gray = new Mat())
                     {
                         Cv2.CvtColor(mmat, gray, ColorConversionCodes.RGB2GRAY);
-                        gray.GetArray(0, 0, bytesOut);
+                        gray.GetArray(out bytesOut);
                     }
                 }
                 else
                 {
-                    mmat.GetArray(0, 0, bytesOut);
+                    mmat.GetArray(out bytesOut);
                 }
                 return boundingBoxes;
             }
@@ -296,7 +296,7 @@ namespace OpenCvSharpExtext
             List<BoundingBox> boundingBoxes = new List<BoundingBox>();
             bytesOut = new byte[h * w * c];
 
-            using (Mat mmat = new Mat(h, w, matType, bytesIn))
+            using (Mat mmat = Mat.FromPixelData(h, w, matType, bytesIn))
             {
                 // Prepare json for sending request.
                 var dataDict = new Dictionary<string, string>();
@@ -370,7 +370,7 @@ namespace OpenCvSharpExtext
                 }
                 else
                 {
-                    mmat.GetArray(0, 0, bytesOut);
+                    mmat.GetArray(out bytesOut);
                 }
                 return boundingBoxes;
             }
@@ -448,7 +448,7 @@ namespace OpenCvSharpExtext
             bytesOut = new byte[h * w * c];
             List<BoundingBox> boundingBoxes = new List<BoundingBox>();
 
-            using (Mat mmat = new Mat(h, w, matType, bytesIn))
+            using (Mat mmat = Mat.FromPixelData(h, w, matType, bytesIn))
             {
                 // Prepare json for sending request.
                 var dataDict = new Dictionary<string, string>();
@@ -503,7 +503,7 @@ namespace OpenCvSharpExtext
                 {
                     throw new Exception(String.Format("request error code: {0}", response.StatusCode));
                 }
-                mmat.GetArray(0, 0, bytesOut);
+                mmat.GetArray(out bytesOut);
                 return boundingBoxes;
             }
         }
