@@ -116,22 +116,24 @@ namespace Stubs
         {
             var boxes = new List<object>();
             using (Mat gray = new Mat())
-            using (Mat binary = new Mat())
             {
-                if (image.Channels() == 3)
-                    Cv2.CvtColor(image, gray, ColorConversionCodes.BGR2GRAY);
-                else
-                    image.CopyTo(gray);
-                Cv2.Threshold(gray, binary, 127, 255, ThresholdTypes.Binary);
-                Cv2.FindContours(binary, out Point[][] contours, out HierarchyIndex[] hierarchy, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
-                for (int i = 0; i < contours.Length; i++)
+                using (Mat binary = new Mat())
                 {
-                    Rect rect = Cv2.BoundingRect(contours[i]);
-                    using (Mat mask = new Mat(gray.Size(), MatType.CV_8UC1, Scalar.Black))
+                    if (image.Channels() == 3)
+                        Cv2.CvtColor(image, gray, ColorConversionCodes.BGR2GRAY);
+                    else
+                        image.CopyTo(gray);
+                    Cv2.Threshold(gray, binary, 127, 255, ThresholdTypes.Binary);
+                    Cv2.FindContours(binary, out Point[][] contours, out HierarchyIndex[] hierarchy, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
+                    for (int i = 0; i < contours.Length; i++)
                     {
-                        Cv2.DrawContours(mask, contours, i, Scalar.White, -1);
-                        double score = Cv2.Mean(gray, mask).Val0 / 255;
-                        boxes.Add(new { bbox = new[] { rect.X, rect.Y, rect.Width, rect.Height }, category_id = 0, score = score });
+                        Rect rect = Cv2.BoundingRect(contours[i]);
+                        using (Mat mask = new Mat(gray.Size(), MatType.CV_8UC1, Scalar.Black))
+                        {
+                            Cv2.DrawContours(mask, contours, i, Scalar.White, -1);
+                            double score = Cv2.Mean(gray, mask).Val0 / 255;
+                            boxes.Add(new { bbox = new[] { rect.X, rect.Y, rect.Width, rect.Height }, category_id = 0, score = score });
+                        }
                     }
                 }
             }
