@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using OpenCvSharp;
-using OpenCvSharpExtext;
 using Stubs;
 using Xunit;
 
