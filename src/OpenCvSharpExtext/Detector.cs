@@ -38,8 +38,8 @@ namespace OpenCvSharpExtext
             using (Mat mmat = Mat.FromPixelData(h, w, matType, bytesIn))
             {
                 // Prepare Mat to send.
-                Cv2.ImEncode(".jpg", mmat, out byte[] byteOut);  // Encode `bytesIn` to base64 string.
-                string base64 = Convert.ToBase64String(byteOut);
+                Cv2.ImEncode(".jpg", mmat, out byte[] jpegBytes);  // Encode `bytesIn` to base64 string.
+                string base64 = Convert.ToBase64String(jpegBytes);
 
                 // Send request.
                 var data = new { data = new string[] { base64 } };  // @Json data format.
