@@ -439,7 +439,7 @@ namespace OpenCvSharpExtext
 
         public List<BoundingBox> DetectMmapGrayBytes(byte[] bytesIn, out byte[] bytesOut, int h, int w, int c = 1, string mmapTag = "zySharedMem")
         {
-            if (!(c == 1))
+            if (c != 1)
             {
                 throw new Exception("Image channel(s) must be 1.");
             }
